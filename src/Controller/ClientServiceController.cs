@@ -13,7 +13,6 @@ using System.Collections.Concurrent;
 using log4net;
 using System.Reflection;
 using HAClientService.Handler;
-using HAUtility.IniFile;
 using HAUtility.Configuration;
 using HAUtility.HAFileInterface;
 using HAUtility.DataDefinition;
@@ -310,6 +309,13 @@ namespace HAClientService.Controller
 
         private void UpdateSSMGuidConfiguration()
         {
+            string serverGuid = string.Empty;
+            if (ssmWebServiceHandler != null && ssmWebServiceHandler.WebServiceGetServerGuid(ref serverGuid) && string.IsNullOrEmpty(serverGuid) == false)
+            {
+                configuration.SSMGuid = serverGuid;
+                UpdateConfigFile(false);
+                log.Debug(string.Format("[ClientServiceController] UpdateSSMGuidConfiguration : SSMGuid - {0}", serverGuid));
+            }
         }
 
         public void InitSSMWebServiceHandler()
@@ -322,12 +328,21 @@ namespace HAClientService.Controller
 
         public void InitFailureRepairTimer()
         {
+            FailureRepairTimer = new Timer(new TimerCallback(FailureRepair));
+            IsRepairModeRunning = false;
         }
         private void FailureRepairTimerStart()
         {
+            if (IsRepairModeRunning == false)
+            {
+                IsRepairModeRunning = true;
+                FailureRepairTimer.Change(CLIENT_TIMER_PERIOD, CLIENT_TIMER_PERIOD);
+            }
         }
         private void FailureRepairTimerStop()
         {
+            FailureRepairTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            IsRepairModeRunning = false;
         }
 
         #region GUI Event Handle Function
@@ -1780,6 +1795,12 @@ namespace HAClientService.Controller
                     pipeHandler.SendToUi(PIPE_CLIENT_MESSAGE_TYPE.SERVICE_NOTIFY_STATUS_UPDATED, clientStatus);
                     log.Debug(string.Format("[ClientSerivceController] OnErrorStatus : SendToUi[SERVICE_NOTIFY_STATUS_UPDATED, {0}]",
                                                 clientStatus.ErrInfo.errorType));
+
+                    if (IsAutoRepaireCondition())
+                    {
+                        log.Debug("[ClientSerivceController] OnErrorStatus : FailureRepairTimer Start");
+                        FailureRepairTimerStart();
+                    }
 
                     log.Error(string.Format("[ClientSerivceController] OnErrorStatus :{0}", message));
                 }

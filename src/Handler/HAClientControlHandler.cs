@@ -11,10 +11,9 @@ using System.Runtime.Serialization.Formatters.Binary;
 
 using HAUtility;
 using HAUtility.DataDefinition;
-using HAUtility.FileHandler.XML;
 using HAUtility.Network;
+using DataDefinition = HAUtility.DataDefinition;
 
-using PipLibrary.Log;
 
 using log4net;
 

@@ -376,19 +376,5 @@ namespace HAClientService.Handler
 
     }
 
-    #region ##### Event Interfaces #####
-
-    public interface IPipeListener
-    {
-        void OnRegistrationRequest();
-        void OnUnregistrationRequest  ();
-        void OnTargetQuery            ();
-        void OnStatusReportRequest    ();
-        void OnInformationSetRequest  ();
-        void OnTargetServiceStatusUpdateRequest();
-        void OnHADisableRequest();
-    }
-
-    #endregion
 
 }

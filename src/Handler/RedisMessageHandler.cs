@@ -13,6 +13,7 @@ using REDIS_MESSAGE = HAUtility.DataDefinition.REDIS_MESSAGE;
 using REDIS_MESSAGE_TYPE = HAUtility.DataDefinition.REDIS_MESSAGE_TYPE;
 using MESSAGE_RESPONSE = HAUtility.DataDefinition.MESSAGE_RESPONSE;
 using ERROR_CODE = HAUtility.DataDefinition.ERROR_CODE;
+using DataDefinition = HAUtility.DataDefinition;
 
 namespace HAClientService.Handler
 {
