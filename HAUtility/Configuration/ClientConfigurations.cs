@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Text;
@@ -184,8 +185,7 @@ namespace HAUtility.Configuration
 
         private ERROR_CODE Validate()
         {
-            IPAddress address;
-            if (IPAddress.TryParse(ClientAddress, out address) == false || IPAddress.TryParse(ServerAddress, out address) == false)
+            if (IsAddress(ClientAddress) == false || IsAddress(ServerAddress) == false)
             {
                 return ERROR_CODE.CONFIG_INVALID_ADDRESS;
             }
@@ -193,12 +193,18 @@ namespace HAUtility.Configuration
             {
                 return ERROR_CODE.CONFIG_INVALID_PORT;
             }
-            if ((string.IsNullOrEmpty(TargetAddress) == false && IPAddress.TryParse(TargetAddress, out address) == false)
-                || (string.IsNullOrEmpty(TargetSubnet) == false && IPAddress.TryParse(TargetSubnet, out address) == false))
+            if ((string.IsNullOrEmpty(TargetAddress) == false && TargetAddress.Split(HAEnvironment.DELIMITER[0]).All(IsAddress) == false)
+                || (string.IsNullOrEmpty(TargetSubnet) == false && TargetSubnet.Split(HAEnvironment.DELIMITER[0]).All(IsAddress) == false))
             {
                 return ERROR_CODE.CONFIG_INVALID_TARGET;
             }
             return ERROR_CODE.SUCCESS;
+        }
+
+        private static bool IsAddress(string address)
+        {
+            IPAddress parsed;
+            return address != null && address.Split('.').Length == 4 && IPAddress.TryParse(address, out parsed);
         }
 
         private void WatchFile()

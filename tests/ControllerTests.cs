@@ -1,0 +1,65 @@
+using System.IO;
+using System.Threading.Tasks;
+using HAClientService.Controller;
+using HAUtility.Configuration;
+using HAUtility.DataDefinition;
+using Xunit;
+
+namespace HAClientService.Tests
+{
+    public class ControllerTests
+    {
+        [Fact]
+        public void StartLoadsTheSettingsInDisableAndStopReturns()
+        {
+            TestHome.Reset();
+            ClientServiceController controller = new ClientServiceController();
+
+            Assert.Equal("127.0.0.1", ClientConfigurations.GetInstance().ClientAddress);
+            Assert.Equal("127.0.10.1", ClientConfigurations.GetInstance().GetAllTargetAddress());
+            Assert.Equal(HAClientState.DISABLE, HAClientStatus.GetInstance().State);
+            Assert.True(Task.Run(() => controller.Stop()).Wait(10000));
+        }
+
+        [Fact]
+        public void SettingsAreValidatedSavedAndReloadedOnAnEdit()
+        {
+            TestHome.Reset();
+            ClientServiceController controller = new ClientServiceController();
+            try
+            {
+                ClientConfigurations configuration = ClientConfigurations.GetInstance();
+                string saved = File.ReadAllText(TestHome.ConfigPath);
+
+                configuration.ServerPort = 0;
+                Assert.Equal(ERROR_CODE.CONFIG_INVALID_PORT, configuration.UpdateConfiguration(true));
+                configuration.ServerPort = TestHome.RedisPort;
+                configuration.ClientAddress = "client";
+                Assert.Equal(ERROR_CODE.CONFIG_INVALID_ADDRESS, configuration.UpdateConfiguration(true));
+                configuration.ClientAddress = "127.0.0.1";
+                configuration.SetAllTargetSubnet("255.255.0");
+                Assert.Equal(ERROR_CODE.CONFIG_INVALID_TARGET, configuration.UpdateConfiguration(true));
+                Assert.Equal(saved, File.ReadAllText(TestHome.ConfigPath));
+
+                configuration.SetAllTargetSubnet("255.255.255.0");
+                Assert.Equal(ERROR_CODE.SUCCESS, configuration.UpdateConfiguration(true));
+                ClientConfigurations readBack = new ClientConfigurations(TestHome.ConfigPath);
+                Assert.Equal(ERROR_CODE.SUCCESS, readBack.LoadConfiguration(true));
+                Assert.Equal("255.255.255.0", readBack.GetAllTargetSubnet());
+                Assert.True(readBack.IsActive);
+
+                // an edit while DISABLE is taken; one that fails validation is refused with its code
+                TestHome.SetSettings("TargetAddress=127.0.20.1");
+                Assert.True(TestHome.WaitFor(() => configuration.GetAllTargetAddress() == "127.0.20.1"));
+                TestHome.SetSettings("ServerPort=port");
+                Assert.Equal(ERROR_CODE.CONFIG_INVALID_PORT, readBack.LoadConfiguration(true));
+                Assert.Equal(TestHome.RedisPort, readBack.ServerPort);
+                Assert.Equal(ERROR_CODE.CONFIG_FILE_NOT_FOUND, new ClientConfigurations(TestHome.ConfigPath + ".missing").LoadConfiguration(false));
+            }
+            finally
+            {
+                controller.Stop();
+            }
+        }
+    }
+}
