@@ -154,8 +154,10 @@ namespace HAUtility.Configuration
 
             try
             {
+                // written whole under another name first, so that the file is never seen half written
                 lastText = text.ToString();
-                File.WriteAllText(filePath, lastText);
+                File.WriteAllText(filePath + ".new", lastText);
+                File.Replace(filePath + ".new", filePath, null);
             }
             catch (Exception e)
             {
@@ -224,7 +226,7 @@ namespace HAUtility.Configuration
         private void OnWatcherEvent(object sender, FileSystemEventArgs e)
         {
             // a write of this class, seen again, is no change
-            if (e.ChangeType != WatcherChangeTypes.Deleted && e.ChangeType != WatcherChangeTypes.Renamed)
+            if (e.ChangeType != WatcherChangeTypes.Deleted)
             {
                 try
                 {

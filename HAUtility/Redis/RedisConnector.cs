@@ -12,7 +12,8 @@ namespace HAUtility.Redis
             ConfigurationOptions options = new ConfigurationOptions();
             options.EndPoints.Add(address, port);
             options.AbortOnConnectFail = true;
-            options.ConnectTimeout = 2000;
+            options.ConnectRetry = 1;
+            options.ConnectTimeout = 1000;
             options.SyncTimeout = 5000;
             return ConnectionMultiplexer.Connect(options);
         }

@@ -1,0 +1,154 @@
+using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.Threading;
+using HAClientService.Controller;
+using HAUtility.DataDefinition;
+using HAUtility.Redis;
+using Xunit;
+
+namespace HAClientService.Tests
+{
+    public class RegistrationTests
+    {
+        private const string FileKey = "127.0.10.1Settings.xml";
+
+        [Fact]
+        public void ActiveRegistrationUploadsBeatsReplicatesAndUnregisters()
+        {
+            TestHome.Reset();
+            // a listed file that does not exist is skipped
+            File.WriteAllText(Path.Combine(TestHome.TargetFolder, "ReplicationFile.ini"), "%HA_HOME_PATH%/TargetServices/Sample/\nMissing.xml\nSettings.xml\n");
+            RedisFileManager store = new RedisFileManager();
+            store.Start("127.0.0.1", TestHome.RedisPort);
+            store.Delete(FileKey);
+            string registrationFile = Path.Combine(TestHome.HomePath, "Registered");
+
+            using (ServerPlayer server = new ServerPlayer(TestHome.RedisPort))
+            {
+                ClientServiceController controller = new ClientServiceController();
+                try
+                {
+                    Ui.Request(PIPE_CLIENT_MESSAGE_TYPE.UI_REQUEST_REGISTRATION);
+                    Assert.True(TestHome.WaitFor(() => HAClientStatus.GetInstance().State == HAClientState.ACTIVE_REGISTERED));
+                    Assert.Equal("127.0.10.1", server.Received(REDIS_MESSAGE_TYPE.REGISTER_ACTIVE).Single().ServiceAddress);
+                    Assert.True(TestHome.WaitFor(() => Ui.Statuses.Any(s => s.State == HAClientState.ACTIVE_REGISTERED)));
+                    HAClientStatus waiting = Ui.Statuses.First();
+                    Assert.Equal(HAClientState.WAITING, waiting.State);
+                    Assert.Equal(HAClientState.ACTIVE_REGISTERED, waiting.WaitingState);
+                    Assert.True(File.Exists(registrationFile));
+                    Assert.Equal(new[] { "Initialization", "StartServices" }, File.ReadAllLines(Path.Combine(TestHome.TargetFolder, "steps.log")));
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(TestHome.TargetFolder, "Settings.xml")), store.Read(FileKey).Data);
+
+                    Assert.True(TestHome.WaitFor(() => server.Received(REDIS_MESSAGE_TYPE.ACTIVE_HEARTBEAT).Count >= 3, 5));
+
+                    File.WriteAllText(Path.Combine(TestHome.TargetFolder, "Settings.xml"), "<settings>changed</settings>");
+                    Assert.True(TestHome.WaitFor(() => store.Read(FileKey).Data.Length == "<settings>changed</settings>".Length));
+                    Assert.True(TestHome.WaitFor(() => Ui.Received.Any(m => (m.Data as string ?? "").EndsWith("Settings.xml|CONFIG_FILE|Synced"))));
+                    Assert.Contains(Ui.Received, m => (m.Data as string ?? "").EndsWith("Settings.xml|CONFIG_FILE|RequestUpload"));
+
+                    Ui.Request(PIPE_CLIENT_MESSAGE_TYPE.UI_REQUEST_UNREGISTRATION);
+                    Assert.True(TestHome.WaitFor(() => Ui.Statuses.Last().State == HAClientState.DISABLE));
+                    Assert.Single(server.Received(REDIS_MESSAGE_TYPE.UNREGISTER));
+                    Assert.False(File.Exists(registrationFile));
+                    int heartbeats = server.Received(REDIS_MESSAGE_TYPE.ACTIVE_HEARTBEAT).Count;
+                    Thread.Sleep(2500);
+                    Assert.Equal(heartbeats, server.Received(REDIS_MESSAGE_TYPE.ACTIVE_HEARTBEAT).Count);
+                }
+                finally
+                {
+                    controller.Stop();
+                    store.Stop();
+                }
+            }
+        }
+
+        [Fact]
+        public void StandbyRegistrationFailsOverAndBackAndIsDisabled()
+        {
+            TestHome.Reset("IsActive=False");
+            string settingsFile = Path.Combine(TestHome.TargetFolder, "Settings.xml");
+            RedisFileManager store = new RedisFileManager();
+            store.Start("127.0.0.1", TestHome.RedisPort);
+            store.Store(new RedisFileData(FileKey, File.ReadAllBytes(settingsFile)));
+            File.Delete(settingsFile);
+
+            using (ServerPlayer server = new ServerPlayer(TestHome.RedisPort))
+            {
+                ClientServiceController controller = new ClientServiceController();
+                try
+                {
+                    Ui.Request(PIPE_CLIENT_MESSAGE_TYPE.UI_REQUEST_REGISTRATION);
+                    Assert.True(TestHome.WaitFor(() => HAClientStatus.GetInstance().State == HAClientState.STANDBY_REGISTERED));
+                    Assert.Single(server.Received(REDIS_MESSAGE_TYPE.REGISTER_PASSIVE));
+                    Assert.True(TestHome.WaitFor(() => server.Received(REDIS_MESSAGE_TYPE.STANDBY_HEARTBEAT).Count >= 2, 5));
+                    File.Delete(Path.Combine(TestHome.TargetFolder, "steps.log"));
+
+                    server.Send(REDIS_MESSAGE_TYPE.FAKE_ACTIVE, "127.0.0.1", "127.0.10.1", "255.255.255.255");
+                    Assert.True(TestHome.WaitFor(() => HAClientStatus.GetInstance().State == HAClientState.FAKEACTIVE_REGISTERED, 20));
+                    Assert.True(HasAddress("127.0.10.1"));
+                    Assert.True(File.Exists(settingsFile));
+                    Assert.Equal(new[] { "Start", "StartServices" }, File.ReadAllLines(Path.Combine(TestHome.TargetFolder, "steps.log")));
+                    Assert.True(TestHome.WaitFor(() => server.Received(REDIS_MESSAGE_TYPE.FAKE_ACTIVE_HEARTBEAT).Any(m => m.ServiceAddress == "127.0.10.1"), 5));
+
+                    server.Send(REDIS_MESSAGE_TYPE.FAKE_STANBY, "127.0.0.1", null, null);
+                    Assert.True(TestHome.WaitFor(() => HAClientStatus.GetInstance().State == HAClientState.STANDBY_REGISTERED
+                                                       && HasAddress("127.0.10.1") == false, 20));
+                    Assert.Contains("Termination", File.ReadAllLines(Path.Combine(TestHome.TargetFolder, "steps.log")));
+
+                    Ui.Request(PIPE_CLIENT_MESSAGE_TYPE.UI_REQUEST_HA_DISABLE);
+                    Assert.True(TestHome.WaitFor(() => Ui.Statuses.Last().State == HAClientState.DISABLE));
+                }
+                finally
+                {
+                    controller.Stop();
+                    store.Stop();
+                    HAUtility.Network.NetworkConfigurator.RemoveIP("lo", "127.0.10.1");
+                }
+            }
+        }
+
+        [Fact]
+        public void RepairRegistersOnceTheServerIsUpAndRegistersAgainAfterARestart()
+        {
+            const int port = 6391;
+            TestHome.Reset("ServerPort=" + port);
+            File.WriteAllText(Path.Combine(TestHome.HomePath, "LoginStatus"), "");
+            ClientServiceController controller = new ClientServiceController();
+            try
+            {
+                Ui.Request(PIPE_CLIENT_MESSAGE_TYPE.UI_REQUEST_REGISTRATION);
+                Assert.True(TestHome.WaitFor(() => Ui.Statuses.Any(s => s.ErrInfo != null && s.ErrInfo.errorType == ERROR_CODE.SERVER_DISCONNECT_SERVER_DOWN)));
+                Assert.Equal(HAClientState.DISABLE, HAClientStatus.GetInstance().State);
+
+                using (new RedisServer(port))
+                using (ServerPlayer server = new ServerPlayer(port))
+                {
+                    Assert.True(TestHome.WaitFor(() => HAClientStatus.GetInstance().State == HAClientState.ACTIVE_REGISTERED, 20));
+                    Assert.Single(server.Received(REDIS_MESSAGE_TYPE.REGISTER_ACTIVE));
+                }
+
+                Thread.Sleep(3000);
+                using (new RedisServer(port))
+                using (ServerPlayer server = new ServerPlayer(port))
+                {
+                    Assert.True(TestHome.WaitFor(() => server.Received(REDIS_MESSAGE_TYPE.REGISTER_ACTIVE).Any(), 15));
+                    Assert.True(TestHome.WaitFor(() => server.Received(REDIS_MESSAGE_TYPE.ACTIVE_HEARTBEAT).Any(), 15));
+
+                    Ui.Request(PIPE_CLIENT_MESSAGE_TYPE.UI_REQUEST_UNREGISTRATION);
+                    Assert.True(TestHome.WaitFor(() => HAClientStatus.GetInstance().State == HAClientState.DISABLE));
+                }
+            }
+            finally
+            {
+                controller.Stop();
+            }
+        }
+
+        private static bool HasAddress(string address)
+        {
+            return NetworkInterface.GetAllNetworkInterfaces().Single(n => n.Name == "lo")
+                .GetIPProperties().UnicastAddresses.Any(a => a.Address.ToString() == address);
+        }
+    }
+}
