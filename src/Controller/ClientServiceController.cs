@@ -2056,7 +2056,7 @@ namespace HAClientService.Controller
             AddVirtualIPTimer.Change(-1, -1);
             if (PingTest(configuration.GetAllTargetAddress(), 1000))
             {
-                AddVirtualIPTimer.Change(0, 5 * 1000);
+                AddVirtualIPTimer.Change(5 * 1000, 5 * 1000);
                 return;
             }
 
