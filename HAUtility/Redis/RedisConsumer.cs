@@ -5,30 +5,22 @@ using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
 using HAUtility.DataDefinition;
 using log4net;
-using StackExchange.Redis;
 
 namespace HAUtility.Redis
 {
     /// <summary>
     /// Subscribes to channels of the Redis at address:port and hands each BinaryFormatter message to its handler, in order.
     /// </summary>
-    public class RedisConsumer
+    public class RedisConsumer : RedisModule
     {
         private readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-        private readonly string redisAddress;
-        private readonly int redisPort;
         private readonly ErrorCallback onErrorStatus;
         private readonly Dictionary<REDIS_CHANNEL, Action<object>> subscriptions = new Dictionary<REDIS_CHANNEL, Action<object>>();
-        private ConnectionMultiplexer redis;
-
-        public ModuleStatus GetStatus { get; private set; }
 
         public RedisConsumer(string redisAddress, int redisPort, ErrorCallback onErrorStatus)
+            : base(redisAddress, redisPort)
         {
-            this.redisAddress = redisAddress;
-            this.redisPort = redisPort;
             this.onErrorStatus = onErrorStatus;
-            GetStatus = ModuleStatus.STOP_JOB_COMPLETED;
         }
 
         public void AddSubscription<T>(REDIS_CHANNEL channel, Action<T> handler)
@@ -36,46 +28,25 @@ namespace HAUtility.Redis
             subscriptions[channel] = message => handler((T)message);
         }
 
-        public void Start()
+        protected override void OnConnected()
         {
-            GetStatus = ModuleStatus.PENDING_START;
-            try
+            redis.ConnectionFailed += (sender, e) => onErrorStatus(new ErrorInfo(ERROR_CODE.REDIS_CONNECTION_FAILED));
+            foreach (KeyValuePair<REDIS_CHANNEL, Action<object>> subscription in subscriptions)
             {
-                redis = RedisConnector.Connect(redisAddress, redisPort);
-                redis.ConnectionFailed += (sender, e) => onErrorStatus(new ErrorInfo(ERROR_CODE.REDIS_CONNECTION_FAILED));
-                foreach (KeyValuePair<REDIS_CHANNEL, Action<object>> subscription in subscriptions)
+                Action<object> handler = subscription.Value;
+                redis.GetSubscriber().Subscribe(RedisConnector.Channel(subscription.Key.ToString())).OnMessage(message =>
                 {
-                    Action<object> handler = subscription.Value;
-                    redis.GetSubscriber().Subscribe(RedisConnector.Channel(subscription.Key.ToString())).OnMessage(message =>
+                    try
                     {
-                        try
-                        {
-                            handler(new BinaryFormatter().Deserialize(new MemoryStream((byte[])message.Message)));
-                        }
-                        catch (Exception e)
-                        {
-                            log.Error(string.Format("[RedisConsumer] OnMessage : Exception - {0}", e.Message));
-                            onErrorStatus(new ErrorInfo(ERROR_CODE.REDIS_RECEPTION_FAILED));
-                        }
-                    });
-                }
-                GetStatus = ModuleStatus.RUNNING;
+                        handler(new BinaryFormatter().Deserialize(new MemoryStream((byte[])message.Message)));
+                    }
+                    catch (Exception e)
+                    {
+                        log.Error(string.Format("[RedisConsumer] OnMessage : Exception - {0}", e.Message));
+                        onErrorStatus(new ErrorInfo(ERROR_CODE.REDIS_RECEPTION_FAILED));
+                    }
+                });
             }
-            catch (Exception)
-            {
-                GetStatus = ModuleStatus.ERROR;
-                throw;
-            }
-        }
-
-        public void Stop()
-        {
-            if (redis != null)
-            {
-                redis.Dispose();
-                redis = null;
-            }
-            GetStatus = ModuleStatus.STOP_JOB_COMPLETED;
         }
     }
 }

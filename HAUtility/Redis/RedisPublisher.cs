@@ -2,51 +2,17 @@ using System;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using HAUtility.DataDefinition;
-using StackExchange.Redis;
 
 namespace HAUtility.Redis
 {
     /// <summary>
     /// Publishes BinaryFormatter messages on a channel of the Redis at address:port.
     /// </summary>
-    public class RedisPublisher
+    public class RedisPublisher : RedisModule
     {
-        private readonly string redisAddress;
-        private readonly int redisPort;
-        private ConnectionMultiplexer redis;
-
-        public ModuleStatus GetStatus { get; private set; }
-
         public RedisPublisher(string redisAddress, int redisPort)
+            : base(redisAddress, redisPort)
         {
-            this.redisAddress = redisAddress;
-            this.redisPort = redisPort;
-            GetStatus = ModuleStatus.STOP_JOB_COMPLETED;
-        }
-
-        public void Start()
-        {
-            GetStatus = ModuleStatus.PENDING_START;
-            try
-            {
-                redis = RedisConnector.Connect(redisAddress, redisPort);
-                GetStatus = ModuleStatus.RUNNING;
-            }
-            catch (Exception)
-            {
-                GetStatus = ModuleStatus.ERROR;
-                throw;
-            }
-        }
-
-        public void Stop()
-        {
-            if (redis != null)
-            {
-                redis.Dispose();
-                redis = null;
-            }
-            GetStatus = ModuleStatus.STOP_JOB_COMPLETED;
         }
 
         public bool IsServerOnline()
