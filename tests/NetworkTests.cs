@@ -1,4 +1,7 @@
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
 using HAUtility.Network;
 using Xunit;
 
@@ -25,6 +28,40 @@ namespace HAClientService.Tests
             finally
             {
                 NetworkConfigurator.RemoveIP("lo", "127.0.30.1,127.0.30.2");
+            }
+        }
+
+        [Fact]
+        public void MonitorStartedFromManyThreadsAtOnceReportsAChangeOnce()
+        {
+            UiTests.Run("ip", "link add hatest0 type veth peer name hatest1");
+            NetworkStatusMonitor monitor = new NetworkStatusMonitor();
+            try
+            {
+                UiTests.Run("ip", "link set hatest0 up");
+                UiTests.Run("ip", "link set hatest1 up");
+                int changes = 0;
+                monitor.OnNICStatusChange += status => Interlocked.Increment(ref changes);
+
+                Thread[] starters = Enumerable.Range(0, 8).Select(i => new Thread(() =>
+                {
+                    for (int start = 0; start < 20; start++)
+                    {
+                        monitor.StartNICMonitorThread("hatest0");
+                    }
+                })).ToArray();
+                foreach (Thread starter in starters) starter.Start();
+                foreach (Thread starter in starters) starter.Join();
+
+                UiTests.Run("ip", "link set hatest1 down");
+                Assert.True(TestHome.WaitFor(() => changes > 0));
+                Thread.Sleep(3000);
+                Assert.Equal(1, changes);
+            }
+            finally
+            {
+                monitor.StopNICMonitorThread();
+                Process.Start("ip", "link del hatest0").WaitForExit();
             }
         }
     }

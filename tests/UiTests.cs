@@ -84,7 +84,7 @@ namespace HAClientService.Tests
             }
         }
 
-        private static void Run(string command, string arguments)
+        internal static void Run(string command, string arguments)
         {
             Process process = Process.Start(command, arguments);
             process.WaitForExit();

@@ -12,26 +12,33 @@ namespace HAUtility.Network
 
         private Thread monitorThread;
         private readonly ManualResetEvent stopMonitor = new ManualResetEvent(false);
+        private readonly object monitorLock = new object();
 
         public event OnNICStatusChangeEventHandler OnNICStatusChange;
 
         public void StartNICMonitorThread(string nicNames)
         {
-            StopNICMonitorThread();
-            stopMonitor.Reset();
-            monitorThread = new Thread(() => Monitor(nicNames));
-            monitorThread.IsBackground = true;
-            monitorThread.Start();
+            lock (monitorLock)
+            {
+                StopNICMonitorThread();
+                stopMonitor.Reset();
+                monitorThread = new Thread(() => Monitor(nicNames));
+                monitorThread.IsBackground = true;
+                monitorThread.Start();
+            }
         }
 
         public void StopNICMonitorThread()
         {
-            stopMonitor.Set();
-            if (monitorThread != null && monitorThread != Thread.CurrentThread)
+            lock (monitorLock)
             {
-                monitorThread.Join();
+                stopMonitor.Set();
+                if (monitorThread != null && monitorThread != Thread.CurrentThread)
+                {
+                    monitorThread.Join();
+                }
+                monitorThread = null;
             }
-            monitorThread = null;
         }
 
         private void Monitor(string nicNames)
