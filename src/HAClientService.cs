@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Reflection;
 using System.ServiceProcess;
 using System.Threading.Tasks;
 using HAUtility;
@@ -19,6 +20,11 @@ namespace HAClientService
 
         private IContainer components = null;
         private ClientServiceController controller = null;
+        private Task startTask = null;
+        private readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+        // ERROR_EXCEPTION_IN_SERVICE, reported when the controller could not be started
+        private const int EXCEPTION_IN_SERVICE = 1064;
 
         #endregion
 
@@ -68,10 +74,16 @@ namespace HAClientService
         /// <param name="args"></param>
         protected override void OnStart(string[] args)
         {
-            Task.Factory.StartNew(() =>
+            startTask = Task.Factory.StartNew(() =>
             {
                 controller = new ClientServiceController();
             });
+            startTask.ContinueWith(task =>
+            {
+                log.Error(string.Format("[HAClientService] OnStart : Exception - {0}", task.Exception.InnerException));
+                ExitCode = EXCEPTION_IN_SERVICE;
+                Stop();
+            }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>
@@ -79,7 +91,12 @@ namespace HAClientService
         /// </summary>
         protected override void OnStop()
         {
-            controller.Stop();
+            // a stop during the start waits for the controller
+            Task.WaitAny(startTask);
+            if (controller != null)
+            {
+                controller.Stop();
+            }
         }
 
         #endregion

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Reflection;
 using System.Threading.Tasks;
 using HAClientService.Controller;
 using HAUtility.Configuration;
@@ -18,7 +19,30 @@ namespace HAClientService.Tests
             Assert.Equal("127.0.0.1", ClientConfigurations.GetInstance().ClientAddress);
             Assert.Equal("127.0.10.1", ClientConfigurations.GetInstance().GetAllTargetAddress());
             Assert.Equal(HAClientState.DISABLE, HAClientStatus.GetInstance().State);
+            // the lists of watched files are closed once read, so they can be edited
+            File.AppendAllText(Path.Combine(TestHome.TargetFolder, "ReplicationFile.ini"), "");
+            File.AppendAllText(Path.Combine(TestHome.HomePath, "FileLoadConfiguration.ini"), "");
             Assert.True(Task.Run(() => controller.Stop()).Wait(10000));
+        }
+
+        [Fact]
+        public void TheServiceStopsWhileItStartsAndStopsItselfWhenItCannotStart()
+        {
+            MethodInfo onStart = typeof(global::HAClientService.HAClientService).GetMethod("OnStart", BindingFlags.Instance | BindingFlags.NonPublic);
+            MethodInfo onStop = typeof(global::HAClientService.HAClientService).GetMethod("OnStop", BindingFlags.Instance | BindingFlags.NonPublic);
+
+            TestHome.Reset();
+            global::HAClientService.HAClientService service = new global::HAClientService.HAClientService();
+            onStart.Invoke(service, new object[] { new string[0] });
+            onStop.Invoke(service, null);
+            Assert.Equal(0, service.ExitCode);
+
+            // without its HA home the controller can't be made
+            TestHome.Reset();
+            Directory.Delete(TestHome.HomePath, true);
+            service = new global::HAClientService.HAClientService();
+            onStart.Invoke(service, new object[] { new string[0] });
+            Assert.True(TestHome.WaitFor(() => service.ExitCode == 1064, 5));
         }
 
         [Fact]

@@ -11,17 +11,22 @@ namespace HAClientService.Tests
 {
     public class RegistrationTests
     {
-        private const string FileKey = "127.0.10.1Settings.xml";
+        private static readonly string FileKey = "127.0.10.1" + TestHome.TargetFolder + "/Settings.xml";
+        private static readonly string OtherKey = "127.0.10.1" + TestHome.TargetFolder + "/Other.xml";
 
         [Fact]
         public void ActiveRegistrationUploadsBeatsReplicatesAndUnregisters()
         {
             TestHome.Reset();
             // a listed file that does not exist is skipped
-            File.WriteAllText(Path.Combine(TestHome.TargetFolder, "ReplicationFile.ini"), "%HA_HOME_PATH%/TargetServices/Sample/\nMissing.xml\nSettings.xml\n");
+            File.WriteAllText(Path.Combine(TestHome.TargetFolder, "ReplicationFile.ini"), "%HA_HOME_PATH%/TargetServices/Sample/\nMissing.xml\nSettings.xml\nOther.xml\n");
+            File.WriteAllText(Path.Combine(TestHome.TargetFolder, "Other.xml"), "<other/>");
             RedisFileManager store = new RedisFileManager();
             store.Start("127.0.0.1", TestHome.RedisPort);
             store.Delete(FileKey);
+            store.Delete(OtherKey);
+            int stores = TestHome.RedisCalls("set");
+            ForeignType.Built = 0;
             string registrationFile = Path.Combine(TestHome.HomePath, "Registered");
 
             using (ServerPlayer server = new ServerPlayer(TestHome.RedisPort))
@@ -39,12 +44,22 @@ namespace HAClientService.Tests
                     Assert.True(File.Exists(registrationFile));
                     Assert.Equal(new[] { "Initialization", "StartServices" }, File.ReadAllLines(Path.Combine(TestHome.TargetFolder, "steps.log")));
                     Assert.Equal(File.ReadAllBytes(Path.Combine(TestHome.TargetFolder, "Settings.xml")), store.Read(FileKey).Data);
+                    // each listed file is stored once, however many files its folder lists
+                    Assert.Equal(stores + 2, TestHome.RedisCalls("set"));
 
+                    // a message of the server that holds a type no message is made of is refused, unbuilt
+                    server.Send(REDIS_MESSAGE_TYPE.ENABLE, "127.0.0.1", "127.0.10.1", "255.255.255.255",
+                                new MESSAGE_RESPONSE(RESPONSE_TYPE.SERVER_ERROR, new ForeignType()));
                     Assert.True(TestHome.WaitFor(() => server.Received(REDIS_MESSAGE_TYPE.ACTIVE_HEARTBEAT).Count >= 3, 5));
+                    Assert.Equal(0, ForeignType.Built);
 
+                    // two files written at once are both uploaded
                     File.WriteAllText(Path.Combine(TestHome.TargetFolder, "Settings.xml"), "<settings>changed</settings>");
+                    File.WriteAllText(Path.Combine(TestHome.TargetFolder, "Other.xml"), "<other>changed</other>");
                     Assert.True(TestHome.WaitFor(() => store.Read(FileKey).Data.Length == "<settings>changed</settings>".Length));
+                    Assert.True(TestHome.WaitFor(() => store.Read(OtherKey).Data.Length == "<other>changed</other>".Length));
                     Assert.True(TestHome.WaitFor(() => Ui.Received.Any(m => (m.Data as string ?? "").EndsWith("Settings.xml|CONFIG_FILE|Synced"))));
+                    Assert.True(TestHome.WaitFor(() => Ui.Received.Any(m => (m.Data as string ?? "").EndsWith("Other.xml|CONFIG_FILE|Synced"))));
                     Assert.Contains(Ui.Received, m => (m.Data as string ?? "").EndsWith("Settings.xml|CONFIG_FILE|RequestUpload"));
 
                     Ui.Request(PIPE_CLIENT_MESSAGE_TYPE.UI_REQUEST_UNREGISTRATION);
@@ -68,9 +83,14 @@ namespace HAClientService.Tests
         {
             TestHome.Reset("IsActive=False");
             string settingsFile = Path.Combine(TestHome.TargetFolder, "Settings.xml");
+            // a file of the same name in another folder is kept apart
+            string otherFolder = Path.Combine(TestHome.HomePath, "TargetServices", "Other");
+            Directory.CreateDirectory(otherFolder);
+            File.AppendAllText(Path.Combine(TestHome.TargetFolder, "ReplicationFile.ini"), "\n%HA_HOME_PATH%/TargetServices/Other/\nSettings.xml\n");
             RedisFileManager store = new RedisFileManager();
             store.Start("127.0.0.1", TestHome.RedisPort);
             store.Store(new RedisFileData(FileKey, File.ReadAllBytes(settingsFile)));
+            store.Store(new RedisFileData("127.0.10.1" + otherFolder + "/Settings.xml", new byte[] { 1, 2 }));
             File.Delete(settingsFile);
 
             using (ServerPlayer server = new ServerPlayer(TestHome.RedisPort))
@@ -88,6 +108,8 @@ namespace HAClientService.Tests
                     Assert.True(TestHome.WaitFor(() => HAClientStatus.GetInstance().State == HAClientState.FAKEACTIVE_REGISTERED, 20));
                     Assert.True(HasAddress("127.0.10.1"));
                     Assert.True(File.Exists(settingsFile));
+                    Assert.NotEqual(new byte[] { 1, 2 }, File.ReadAllBytes(settingsFile));
+                    Assert.Equal(new byte[] { 1, 2 }, File.ReadAllBytes(Path.Combine(otherFolder, "Settings.xml")));
                     Assert.Equal(new[] { "Start", "StartServices" }, File.ReadAllLines(Path.Combine(TestHome.TargetFolder, "steps.log")));
                     Assert.True(TestHome.WaitFor(() => server.Received(REDIS_MESSAGE_TYPE.FAKE_ACTIVE_HEARTBEAT).Any(m => m.ServiceAddress == "127.0.10.1"), 5));
 

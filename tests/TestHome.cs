@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using HAClientService.Controller;
@@ -13,6 +14,7 @@ using HAUtility.Configuration;
 using HAUtility.DataDefinition;
 using HAUtility.Redis;
 using PipeLibrary;
+using StackExchange.Redis;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -90,6 +92,19 @@ namespace HAClientService.Tests
                 .Single(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(controller, args);
         }
 
+        /// <summary>
+        /// How often the test Redis has run the command, e.g. "set".
+        /// </summary>
+        public static int RedisCalls(string command)
+        {
+            using (ConnectionMultiplexer redis = ConnectionMultiplexer.Connect("127.0.0.1:" + RedisPort + ",allowAdmin=true"))
+            {
+                string stats = redis.GetServer("127.0.0.1", RedisPort).Info("commandstats").SelectMany(group => group)
+                    .Where(pair => pair.Key == "cmdstat_" + command).Select(pair => pair.Value).FirstOrDefault();
+                return stats == null ? 0 : int.Parse(stats.Split(',')[0].Substring("calls=".Length));
+            }
+        }
+
         public static bool WaitFor(Func<bool> condition, int seconds = 10)
         {
             for (int waited = 0; waited < seconds * 1000; waited += 100)
@@ -146,10 +161,10 @@ namespace HAClientService.Tests
             return Received.Any(m => m.Data as string == text);
         }
 
-        public static void Request(PIPE_CLIENT_MESSAGE_TYPE type)
+        public static void Request(PIPE_CLIENT_MESSAGE_TYPE type, object data = null)
         {
             MemoryStream stream = new MemoryStream();
-            new BinaryFormatter().Serialize(stream, new PIPE_CLIENT_MESSAGE(type));
+            new BinaryFormatter().Serialize(stream, new PIPE_CLIENT_MESSAGE(type, data));
             Assert.Equal(PipeErrCode.SUCCESS, NiwPipe.Send(PIPE_NAME.HA_SERVICE_PIPE, stream.ToArray()));
         }
     }
@@ -183,10 +198,10 @@ namespace HAClientService.Tests
             consumer.Start();
         }
 
-        public void Send(REDIS_MESSAGE_TYPE type, string client, string target, string subnet)
+        public void Send(REDIS_MESSAGE_TYPE type, string client, string target, string subnet, MESSAGE_RESPONSE response = null)
         {
             publisher.Respond(new REDIS_MESSAGE(client, target, subnet, type, client, null, null, null),
-                              new MESSAGE_RESPONSE(RESPONSE_TYPE.SERVER_APPROVAL, null));
+                              response ?? new MESSAGE_RESPONSE(RESPONSE_TYPE.SERVER_APPROVAL, null));
         }
 
         public List<REDIS_MESSAGE> Received(REDIS_MESSAGE_TYPE type)
@@ -235,6 +250,20 @@ namespace HAClientService.Tests
         {
             process.Kill();
             process.WaitForExit();
+        }
+    }
+
+    /// <summary>
+    /// A serializable type that no message is made of: counts the ones that a formatter built.
+    /// </summary>
+    [Serializable]
+    internal class ForeignType : IDeserializationCallback
+    {
+        public static int Built;
+
+        public void OnDeserialization(object sender)
+        {
+            Built++;
         }
     }
 }

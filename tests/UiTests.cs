@@ -11,13 +11,18 @@ namespace HAClientService.Tests
         [Fact]
         public void StatusReportAndDisableWhileDisable()
         {
-            TestHome.Reset();
+            // with a start timeout under 20 s the service starts without its server handler
+            TestHome.Reset("HAStartTimeout=10");
+            ForeignType.Built = 0;
             ClientServiceController controller = new ClientServiceController();
             try
             {
+                // a request that holds a type no message is made of is refused, unbuilt
+                Ui.Request(PIPE_CLIENT_MESSAGE_TYPE.UI_REQUEST_HA_STATUS, new ForeignType());
                 Ui.Request(PIPE_CLIENT_MESSAGE_TYPE.UI_REQUEST_HA_STATUS);
                 Assert.True(TestHome.WaitFor(() => Ui.Statuses.Any()));
                 Assert.Equal(HAClientState.DISABLE, Ui.Statuses.Single().State);
+                Assert.Equal(0, ForeignType.Built);
 
                 Ui.Request(PIPE_CLIENT_MESSAGE_TYPE.UI_REQUEST_HA_DISABLE);
                 Assert.True(TestHome.WaitFor(() => Ui.Statuses.Count == 2));

@@ -38,7 +38,7 @@ namespace HAUtility.Redis
                 {
                     try
                     {
-                        handler(new BinaryFormatter().Deserialize(new MemoryStream((byte[])message.Message)));
+                        handler(new BinaryFormatter { Binder = new MessageBinder() }.Deserialize(new MemoryStream((byte[])message.Message)));
                     }
                     catch (Exception e)
                     {

@@ -149,7 +149,7 @@ namespace HAClientService.Controller
             catch (Exception e)
             {
                 log.Error(string.Format("[ClientServiceController] ClientServiceController : Exception - {0}\n{1}", e.Message, e.StackTrace));
-                return;
+                throw;
             }
             // nic monitoring thread start
             if (string.IsNullOrEmpty(configuration.GetAllTargetNetworCard()) == false && string.IsNullOrEmpty(configuration.ClientNetworkCard) == false)
@@ -374,6 +374,7 @@ namespace HAClientService.Controller
 
                     networkStatusMonitor.StopNICMonitorThread();
                     networkStatusMonitor.StartNICMonitorThread(iPSVRNICName);
+                    networkStatusMonitor.OnNICStatusChange -= OnNICStatusChange;
                     networkStatusMonitor.OnNICStatusChange += new OnNICStatusChangeEventHandler(OnNICStatusChange);
                     log.Debug(string.Format("[ClientServiceController] ConfigFileMonitor : Restart NICMonitorThread"));
                 }
@@ -1162,7 +1163,10 @@ namespace HAClientService.Controller
             OnServiceProgressChanged("HeartBeat|Stopped||");
             log.Debug("[ClientSerivceController] StopHAClient : Stop Heartbeat");
 
-            m_HACtrlHandler.Stop();
+            if (m_HACtrlHandler != null)
+            {
+                m_HACtrlHandler.Stop();
+            }
             log.Debug("[ClientSerivceController] StopHAClient : messageHandler Wait Stopped..");
             log.Debug("[ClientSerivceController] StopHAClient : messageHandler Stopped");
         }
@@ -1624,6 +1628,7 @@ namespace HAClientService.Controller
             try
             {
                 BinaryFormatter formatter = new BinaryFormatter();
+                formatter.Binder = new MessageBinder();
                 MemoryStream stream = new MemoryStream(recvMessage);
 
                 REDIS_MESSAGE message = formatter.Deserialize(stream) as REDIS_MESSAGE;
@@ -2066,6 +2071,7 @@ namespace HAClientService.Controller
                 SetVirtualTargetIP(false);
                 SetVirtualTargetIP(true);
             }
+            AddVirtualIPTimer.Change(5 * 1000, 5 * 1000);
         }
 
         private bool PingTest(string address, int timeout)

@@ -84,8 +84,8 @@ namespace HAClientService.Handler
             try
             {
                 // Pulls each registered file from the store and writes it under its folder. Keys
-                // are targetAddress + file name, so the same file name in two folders maps to one
-                // key.
+                // are targetAddress + full path, so the same file name in two folders keeps two
+                // keys.
                 log.Debug(string.Format("[FileHandler] RetrieveFiles : redisFileManager.Start({0}, {1})", redisAddress, redisPort));
                 redisFileManager.Start(redisAddress, redisPort);
             }
@@ -107,7 +107,7 @@ namespace HAClientService.Handler
                 {
                     foreach (string fileName in fileConfig.fileNames)
                     {
-                        redisFileData = redisFileManager.Read(targetAddress + fileName);
+                        redisFileData = redisFileManager.Read(targetAddress + fileConfig.fileDir + fileName);
                         if (redisFileData == null)
                         {
                             log.Debug(string.Format("[FileHandler] SetRSConfigToRedis : redisFileManager.Read({0}) is failed ", fileName));
@@ -180,7 +180,7 @@ namespace HAClientService.Handler
                         if (File.Exists(filepath))
                         {
                             log.Debug(string.Format("[FileHandler] SetRSConfigToRedis : redisFileManager.Store(RedisFileManager.ReadFileFromDisk({0} {1}, {2})", targetAddress, fileName, filepath));
-                            redisFileData = RedisFileManager.ReadFileFromDisk(targetAddress + fileName, filepath);
+                            redisFileData = RedisFileManager.ReadFileFromDisk(targetAddress + filepath, filepath);
                             if (redisFileData != null)
                             {
                                 // Store is used without a prior Delete, unlike
@@ -326,11 +326,11 @@ namespace HAClientService.Handler
                         foreach (string fileName in fileConfig.fileNames)
                         {
                             // 실제 존재여부 체크
-                            redisFileData = redisFileManager.Read(targetAddress + fileName);
+                            redisFileData = redisFileManager.Read(targetAddress + fileConfig.fileDir + fileName);
                             if (redisFileData != null)
                             {
                                 log.Debug(string.Format("[FileHandler] StopMonitoring : redisFileManager.Delete({0} {1})", targetAddress, fileName));
-                                redisFileManager.Delete(targetAddress + fileName);
+                                redisFileManager.Delete(targetAddress + fileConfig.fileDir + fileName);
                             }
                         }
                     }
@@ -398,6 +398,7 @@ namespace HAClientService.Handler
             // Data\RecordingServer 가 없으면 New, Old 를 체크해서 파일 존재하지 않은 방향으로 Load
             // fileLists에 대한 lock 불필요, 단발성
             List<StreamReader> fileReaders = new List<StreamReader>();
+            StreamReader targetInfoFile = null;
             String LoadFileName;
             DirectoryInfo dir = new DirectoryInfo(HAEnvironment.RECORDINGSERVER_FOLDER);
             DirectoryInfo dir2 = new DirectoryInfo(HAEnvironment.NETI_WARE_FOLDER);
@@ -422,7 +423,7 @@ namespace HAClientService.Handler
                 log.Debug(String.Format("[FileHandler] LoadFileList : Alloc streamReader 1 - {0}, FileMode.Open", HAEnvironment.CLIENT_TARGETSERVICE_PATH));
                 // Opened with FileShare.ReadWrite so reading works while another process holds the
                 // file open for writing.
-                StreamReader targetInfoFile = new StreamReader(new FileStream(HAEnvironment.CLIENT_TARGETSERVICE_PATH, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), System.Text.Encoding.Default);
+                targetInfoFile = new StreamReader(new FileStream(HAEnvironment.CLIENT_TARGETSERVICE_PATH, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), System.Text.Encoding.Default);
 
                 String tempFolder;
                 while ((tempFolder = targetInfoFile.ReadLine()) != null)
@@ -448,7 +449,15 @@ namespace HAClientService.Handler
             {
                 log.Error(String.Format("[FileHandler] LoadFileList : Exception - {0}", ex.Message));
                 // On any open failure, fileLists stays empty and monitoring later watches nothing.
+                fileReaders.ForEach(fileReader => fileReader.Close());
                 return;
+            }
+            finally
+            {
+                if (targetInfoFile != null)
+                {
+                    targetInfoFile.Close();
+                }
             }
       
             string line;
@@ -492,11 +501,11 @@ namespace HAClientService.Handler
 
                                 lock(dictionaryLock)
                                 {
-                                    // This runs once per file name, so a folder block with n files
-                                    // appears n times in fileLists, sharing one FileList object.
-                                    // That also makes StartMonitoring create n watchers for the
-                                    // same folder.
-                                    fileLists.Add(fileList);
+                                    // This runs once per file name; the folder block is added with its first file.
+                                    if (fileLists.Contains(fileList) == false)
+                                    {
+                                        fileLists.Add(fileList);
+                                    }
                                 }
                                 fileMessageListener.OnTargetServiceFileListChanged(fileList.fileDir + line + "|CONFIG_FILE|Loaded");
 
@@ -504,6 +513,7 @@ namespace HAClientService.Handler
                         }
                     }
                 }
+                fileReader.Close();
             }
         }
 
@@ -550,7 +560,16 @@ namespace HAClientService.Handler
                                     uploadTimers.Remove(e.FullPath);
 
                                     // uploadTimer 이벤트
-                                    TimerCallback uploadTimerCallback = delegate(Object obj) { fileMessageListener.OnTargetServiceConfigurationChanged(fileWorkers[e.FullPath]); };
+                                    TimerCallback uploadTimerCallback = delegate(Object obj)
+                                    {
+                                        // StopMonitoring may have cleared the worker; the listener takes a null worker
+                                        FileHandlerWorker worker;
+                                        lock (dictionaryLock)
+                                        {
+                                            fileWorkers.TryGetValue(e.FullPath, out worker);
+                                        }
+                                        fileMessageListener.OnTargetServiceConfigurationChanged(worker);
+                                    };
 
                                     // 해당 파일명 업데이트 요청
                                     // UploadTimeOut 시간 기다린 후 UploadTimer 이벤트가 실행됨

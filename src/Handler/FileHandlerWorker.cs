@@ -14,15 +14,14 @@ namespace HAClientService.Handler
         private readonly RedisFileManager redisFileManager;
         public readonly string filePath;
         /// <summary>
-        /// This is the name without its folder, and it forms the store key together with
-        /// targetAddress.
+        /// This is the name without its folder; the store key is targetAddress + filePath.
         /// </summary>
         public readonly string fileName;
 
         private readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        // 상호 Lock을 위한 Object
-        private object lockObj = new object();
+        // 상호 Lock을 위한 Object: every worker shares the one redisFileManager, so all workers take this lock
+        private static object lockObj = new object();
 
         /// <summary>
         /// 생성자 [파일 갱신 이벤트 핸들러 처리에서 사용된다.]
@@ -48,8 +47,7 @@ namespace HAClientService.Handler
         {
             bool bRet = false;
 
-            // Member 변수(각각 객체 Accessed)
-            // lock (this) 하면 전혀 다른 객체까지 Lock을 걸게 되서 Lock을 lockObj로 변경함.
+            // Start/Stop of the shared redisFileManager: one worker at a time
             lock (lockObj)
             {
                 log.Debug(string.Format("[FileHandlerWorker] UpdateFiles : Start - Path : {0}, FileName : {1}", filePath, fileName));
@@ -65,13 +63,13 @@ namespace HAClientService.Handler
                     if (File.Exists(filePath))
                     {
                         log.Debug(string.Format("[FileHandlerWorker] UpdateFiles : redisFileManager.Store(RedisFileManager.ReadFileFromDisk({0} {1}, {2})", targetAddress, fileName, filePath));
-                        RedisFileData redisFileData = RedisFileManager.ReadFileFromDisk(targetAddress + fileName, filePath);
+                        RedisFileData redisFileData = RedisFileManager.ReadFileFromDisk(targetAddress + filePath, filePath);
                         if (redisFileData != null)
                         {
                             log.Debug(string.Format("[FileHandlerWorker] UpdateFiles : redisFileManager.Delete({0},{1})", targetAddress, fileName));
                             // The old key is deleted before the new data is stored. If Store then
                             // fails, the key is left absent until the next successful upload.
-                            redisFileManager.Delete(targetAddress + fileName);
+                            redisFileManager.Delete(targetAddress + filePath);
 
                             redisFileManager.Store(redisFileData);
 
@@ -93,8 +91,7 @@ namespace HAClientService.Handler
                 }
                 finally
                 {
-                    // Stop runs even when Start threw, which closes the connection that is shared
-                    // with FileHandler and the other workers.
+                    // Stop runs even when Start threw; the lock keeps the other workers off the shared connection meanwhile.
                     if (redisFileManager != null)
                         redisFileManager.Stop();
                 }

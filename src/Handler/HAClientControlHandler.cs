@@ -403,6 +403,7 @@ namespace HAClientService.Handler
                 UpdateFinalStatus(ModuleStatus.Error);
                 log.Error(String.Format("[m_HACtrlHanlder] RequestRegisterActive : m_HACtrlHanlder is Not Started, RequestRegisterActive Failed"));
                 OnErrorStatus.Invoke(new ErrorInfo(ERROR_CODE.FAILURE_OF_SEND_DATA));
+                return;
             }
 
             REDIS_MESSAGE message = new REDIS_MESSAGE(clientAddress, targetAddress, targetSubnet, REDIS_MESSAGE_TYPE.FAKE_ACTIVE_HEARTBEAT, 
@@ -422,6 +423,7 @@ namespace HAClientService.Handler
             try
             {
                 BinaryFormatter binaryFormatter = new BinaryFormatter();
+                binaryFormatter.Binder = new MessageBinder();
                 MemoryStream memoryStream = new MemoryStream(Buffer);
                 REDIS_MESSAGE value = binaryFormatter.Deserialize(memoryStream) as REDIS_MESSAGE;
                 if (!value.Id.Equals(clientAddress))
@@ -429,7 +431,7 @@ namespace HAClientService.Handler
                     return;
                 }
             }
-            catch (ArgumentException)
+            catch (Exception)
             {
             }
         }

@@ -66,6 +66,7 @@ namespace HAClientService.Handler
             catch(Exception ex)
             {
                 this.log.Error(string.Format("PipeHandler Error:{0}", ex));
+                throw;
             }
 
 
@@ -196,7 +197,7 @@ namespace HAClientService.Handler
             while (true)
             {
                 //queue가 없으면 500ms sleep
-                if (messageQueueToClientUi.Count <= 0)
+                if (messageQueueToClientUi == null || messageQueueToClientUi.Count <= 0)
                 {
                     Thread.Sleep(500);
                     continue;
@@ -205,7 +206,7 @@ namespace HAClientService.Handler
 
                 lock (lockMessageQueueToClientUi)
                 {
-                    if (messageQueueToClientUi.Count > 0)
+                    if (messageQueueToClientUi != null && messageQueueToClientUi.Count > 0)
                     {
                         byte[] msg = messageQueueToClientUi.Dequeue();
 
@@ -225,6 +226,10 @@ namespace HAClientService.Handler
                                 catch (Exception ex)
                                 {
                                     log.Error(string.Format("[PipeHandler] SendToUi (*Late Guys) : Exception - {0}", ex.Message));
+                                    if (retryCount++ >= 50)
+                                    {
+                                        break;
+                                    }
                                     continue;
                                 }
 
@@ -263,6 +268,7 @@ namespace HAClientService.Handler
         private static void threadProcMessageHandler(Object obj)
         {
             BinaryFormatter formatter = new BinaryFormatter();
+            formatter.Binder = new MessageBinder();
             IPipeListener pipeMessageListener = (IPipeListener)obj;
             ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
@@ -270,7 +276,7 @@ namespace HAClientService.Handler
 
             while (true)
             {
-                if (messageQueueFromClientUi.Count <= 0)
+                if (messageQueueFromClientUi == null || messageQueueFromClientUi.Count <= 0)
                 {
                     Thread.Sleep(100);
                     continue;
@@ -278,7 +284,7 @@ namespace HAClientService.Handler
 
                 lock (lockMessageQueueFromClientUi)
                 {
-                    if (messageQueueFromClientUi.Count > 0)
+                    if (messageQueueFromClientUi != null && messageQueueFromClientUi.Count > 0)
                     {
                         byte[] message = messageQueueFromClientUi.Dequeue();
 

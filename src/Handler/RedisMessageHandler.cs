@@ -366,6 +366,16 @@ namespace HAClientService.Handler
                     this.clientNetworkCardMAC = clientNetworkCardMAC;
                     this.SSMGuid = ssmGuid;
 
+                    // modules of an earlier start are stopped before they are replaced
+                    if (this.redisConsumer != null)
+                    {
+                        this.redisConsumer.Stop();
+                    }
+                    if (this.redisPublishManager != null)
+                    {
+                        this.redisPublishManager.Stop();
+                    }
+
                     log.Debug(String.Format("[RedisMessageHandler] Start : Create Object RedisPublisher - {0}, redisPort - {1}", redisAddress, redisPort));
                     this.redisPublishManager = new RedisPublishManager(
                         clientAddress,
@@ -392,7 +402,7 @@ namespace HAClientService.Handler
                 catch (Exception exception)
                 {
                     // A failure part way through leaves any modules already created in place; the
-                    // next Start builds new ones.
+                    // next Start stops them and builds new ones.
                     this.Status = ModuleStatus.ERROR;
                     log.Error(String.Format("[RedisMessageHandler] Start : Occur Exception {0}", exception.Message));
                 }
@@ -521,7 +531,8 @@ namespace HAClientService.Handler
                     if ((redisConsumer == null || updateStatus == redisConsumer.GetStatus) &&
                         (redisPublishManager == null || updateStatus == redisPublishManager.GetStatus))
                     {
-                        log.Debug(String.Format("[RedisMessageHandler] CheckModulesStatus : Modules Status Changed - {0} // CONSUMER[{1}] PUBLISH_MANAGER[{2}]", updateStatus, redisConsumer.GetStatus, redisPublishManager.GetStatus));
+                        log.Debug(String.Format("[RedisMessageHandler] CheckModulesStatus : Modules Status Changed - {0} // CONSUMER[{1}] PUBLISH_MANAGER[{2}]", updateStatus,
+                                                redisConsumer == null ? "null" : redisConsumer.GetStatus.ToString(), redisPublishManager == null ? "null" : redisPublishManager.GetStatus.ToString()));
                         this.Status = updateStatus;
                         if (CheckModulesStatusTimer != null)
                         {
