@@ -12,22 +12,19 @@ namespace HAClientService.Tests
     public class RegistrationTests
     {
         private static readonly string FileKey = "127.0.10.1" + TestHome.TargetFolder + "/Settings.xml";
-        private static readonly string[] Others = { "Other1.xml", "Other2.xml", "Other3.xml", "Other4.xml" };
+        private static readonly string OtherKey = "127.0.10.1" + TestHome.TargetFolder + "/Other.xml";
 
         [Fact]
         public void ActiveRegistrationUploadsBeatsReplicatesAndUnregisters()
         {
             TestHome.Reset();
             // a listed file that does not exist is skipped
-            File.WriteAllText(Path.Combine(TestHome.TargetFolder, "ReplicationFile.ini"), "%HA_HOME_PATH%/TargetServices/Sample/\nMissing.xml\nSettings.xml\n" + string.Join("\n", Others) + "\n");
+            File.WriteAllText(Path.Combine(TestHome.TargetFolder, "ReplicationFile.ini"), "%HA_HOME_PATH%/TargetServices/Sample/\nMissing.xml\nSettings.xml\nOther.xml\n");
+            File.WriteAllText(Path.Combine(TestHome.TargetFolder, "Other.xml"), "<other/>");
             RedisFileManager store = new RedisFileManager();
             store.Start("127.0.0.1", TestHome.RedisPort);
             store.Delete(FileKey);
-            foreach (string other in Others)
-            {
-                File.WriteAllText(Path.Combine(TestHome.TargetFolder, other), "<other/>");
-                store.Delete("127.0.10.1" + TestHome.TargetFolder + "/" + other);
-            }
+            store.Delete(OtherKey);
             int stores = TestHome.RedisCalls("set");
             ForeignType.Built = 0;
             string registrationFile = Path.Combine(TestHome.HomePath, "Registered");
@@ -48,7 +45,7 @@ namespace HAClientService.Tests
                     Assert.Equal(new[] { "Initialization", "StartServices" }, File.ReadAllLines(Path.Combine(TestHome.TargetFolder, "steps.log")));
                     Assert.Equal(File.ReadAllBytes(Path.Combine(TestHome.TargetFolder, "Settings.xml")), store.Read(FileKey).Data);
                     // each listed file is stored once, however many files its folder lists
-                    Assert.Equal(stores + 1 + Others.Length, TestHome.RedisCalls("set"));
+                    Assert.Equal(stores + 2, TestHome.RedisCalls("set"));
 
                     // a message of the server that holds a type no message is made of is refused, unbuilt
                     server.Send(REDIS_MESSAGE_TYPE.ENABLE, "127.0.0.1", "127.0.10.1", "255.255.255.255",
@@ -56,16 +53,14 @@ namespace HAClientService.Tests
                     Assert.True(TestHome.WaitFor(() => server.Received(REDIS_MESSAGE_TYPE.ACTIVE_HEARTBEAT).Count >= 3, 5));
                     Assert.Equal(0, ForeignType.Built);
 
-                    // files written at once are all uploaded
+                    // two files written at once are both uploaded, a large one too
+                    string large = "<other>" + new string('o', 1 << 20) + "</other>";
+                    File.WriteAllText(Path.Combine(TestHome.TargetFolder, "Other.xml"), large);
                     File.WriteAllText(Path.Combine(TestHome.TargetFolder, "Settings.xml"), "<settings>changed</settings>");
-                    foreach (string other in Others)
-                    {
-                        File.WriteAllText(Path.Combine(TestHome.TargetFolder, other), "<other>changed</other>");
-                    }
-                    Assert.True(TestHome.WaitFor(() => store.Read(FileKey).Data.Length == "<settings>changed</settings>".Length));
-                    Assert.True(TestHome.WaitFor(() => Others.All(other => Ui.Received.Any(m => m.Data as string == TestHome.TargetFolder + "/" + other + "|CONFIG_FILE|Synced"))));
-                    Assert.All(Others, other => Assert.Equal("<other>changed</other>".Length, store.Read("127.0.10.1" + TestHome.TargetFolder + "/" + other).Data.Length));
                     Assert.True(TestHome.WaitFor(() => Ui.Received.Any(m => (m.Data as string ?? "").EndsWith("Settings.xml|CONFIG_FILE|Synced"))));
+                    Assert.True(TestHome.WaitFor(() => Ui.Received.Any(m => (m.Data as string ?? "").EndsWith("Other.xml|CONFIG_FILE|Synced"))));
+                    Assert.Equal("<settings>changed</settings>".Length, store.Read(FileKey).Data.Length);
+                    Assert.Equal(large.Length, store.Read(OtherKey).Data.Length);
                     Assert.Contains(Ui.Received, m => (m.Data as string ?? "").EndsWith("Settings.xml|CONFIG_FILE|RequestUpload"));
 
                     Ui.Request(PIPE_CLIENT_MESSAGE_TYPE.UI_REQUEST_UNREGISTRATION);

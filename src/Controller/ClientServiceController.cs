@@ -149,6 +149,11 @@ namespace HAClientService.Controller
             catch (Exception e)
             {
                 log.Error(string.Format("[ClientServiceController] ClientServiceController : Exception - {0}\n{1}", e.Message, e.StackTrace));
+                // the pipe handler's threads would keep the process up with nothing to stop them
+                if (pipeHandler != null)
+                {
+                    pipeHandler.Stop();
+                }
                 throw;
             }
             // nic monitoring thread start
