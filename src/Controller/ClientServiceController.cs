@@ -216,7 +216,7 @@ namespace HAClientService.Controller
                     ChangeState(HAClientState.PENDING_REGISTERED);
                     if (configuration.IsActive)
                     {
-                        AddVirtualIPTimer.Change(-1, -1);
+                        AddVirtualIPTimer.Change(Timeout.Infinite, Timeout.Infinite);
                         if (PingTest(configuration.ServerAddress, 1000) == false)
                         {
                             SetVirtualTargetIP(false);
@@ -2040,13 +2040,13 @@ namespace HAClientService.Controller
 
                 if (ErrorHandleTimer != null)
                 {
-                    ErrorHandleTimer.Change(-1, -1);
+                    ErrorHandleTimer.Change(Timeout.Infinite, Timeout.Infinite);
                     ErrorHandleTimer.Dispose();
                 }
 
                 if (AddVirtualIPTimer != null)
                 {
-                    AddVirtualIPTimer.Change(-1, -1);
+                    AddVirtualIPTimer.Change(Timeout.Infinite, Timeout.Infinite);
                     AddVirtualIPTimer.Dispose();
                 }
 
@@ -2063,7 +2063,7 @@ namespace HAClientService.Controller
         
         private void AddVirtualIPTimerHandler(object obj)
         {
-            AddVirtualIPTimer.Change(-1, -1);
+            AddVirtualIPTimer.Change(Timeout.Infinite, Timeout.Infinite);
             if (PingTest(configuration.GetAllTargetAddress(), 1000))
             {
                 AddVirtualIPTimer.Change(5 * 1000, 5 * 1000);

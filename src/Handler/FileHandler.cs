@@ -552,7 +552,7 @@ namespace HAClientService.Handler
                             if (uploadTimers.ContainsKey(e.FullPath))
                             {
                                 // A null slot means no upload is pending yet, so a one-shot timer
-                                // is created (period -1). Later events only push the due time
+                                // is created (no period). Later events only push the due time
                                 // back, so a burst of writes causes one upload 3000 ms after the
                                 // last write.
                                 if (uploadTimers[e.FullPath] == null)
@@ -573,7 +573,7 @@ namespace HAClientService.Handler
 
                                     // 해당 파일명 업데이트 요청
                                     // UploadTimeOut 시간 기다린 후 UploadTimer 이벤트가 실행됨
-                                    uploadTimer = new Timer(uploadTimerCallback, null, UPLOADTIMEOUT, -1);
+                                    uploadTimer = new Timer(uploadTimerCallback, null, UPLOADTIMEOUT, Timeout.Infinite);
                                     uploadTimers.Add(e.FullPath, uploadTimer);
 
                                     log.Debug(String.Format("[FileHandler] OnFileChanged : Timer Created, key - {0}", e.FullPath));
@@ -582,7 +582,7 @@ namespace HAClientService.Handler
                                 }
                                 else
                                 {
-                                    uploadTimers[e.FullPath].Change(UPLOADTIMEOUT, -1);
+                                    uploadTimers[e.FullPath].Change(UPLOADTIMEOUT, Timeout.Infinite);
                                 }
                             }
                             else

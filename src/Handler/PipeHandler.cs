@@ -212,7 +212,7 @@ namespace HAClientService.Handler
 
                         try
                         {
-                            code = 0;
+                            code = PipeErrCode.SUCCESS;
 
                             retryCount = 0;
 
@@ -233,9 +233,9 @@ namespace HAClientService.Handler
                                     continue;
                                 }
 
-                                if (code == 0 || retryCount >= 50)
+                                if (code == PipeErrCode.SUCCESS || retryCount >= 50)
                                 {
-                                    if (code == 0)
+                                    if (code == PipeErrCode.SUCCESS)
                                     {
                                         break;
                                     }
