@@ -1498,7 +1498,7 @@ namespace HAClientService.Controller
 
         private void OnReceiveFileRequest(RequestFileInfo requestFileInfo)
         {
-            HAUtility.HAFileInterface.FileMessage.RequestToClient request = (HAUtility.HAFileInterface.FileMessage.RequestToClient)requestFileInfo.Data;
+            FileMessage.RequestToClient request = (FileMessage.RequestToClient)requestFileInfo.Data;
 
             string message = request.ProcessRequest.ToUpper();
             string requestFile = requestFileInfo.FileName;

@@ -33,13 +33,13 @@ namespace HAClientService.Handler
         private object lockStatus = new object();
         private object lockServerStatus = new object();
 
-        private HAUtility.DataDefinition.ModuleStatus _status { get; set; }
-        public HAUtility.DataDefinition.ModuleStatus Status
+        private ModuleStatus _status { get; set; }
+        public ModuleStatus Status
         {
             get { lock (lockStatus) { return _status; } }
             set { lock (lockStatus) { _status = value; } }
         }
-        public HAUtility.DataDefinition.ModuleStatus GetStatus
+        public ModuleStatus GetStatus
         {
             get { lock (lockStatus) {  return _status; } }
         }
@@ -80,7 +80,7 @@ namespace HAClientService.Handler
         )
             : base("0.0.0.0", 0, onReceiveMessage, onErrorStatus)
         {
-            this.Status = HAUtility.DataDefinition.ModuleStatus.Stopped;
+            this.Status = ModuleStatus.Stopped;
             IsServerAliveStatus = false;
         }
         #region HAClientService's Methods
@@ -163,12 +163,12 @@ namespace HAClientService.Handler
                 if (IsRedisModulesStarted())
                 {
                     this.log.Debug(String.Format("[m_HACtrlHanlder] Start : Already Started"));
-                    this.UpdateFinalStatus(HAUtility.DataDefinition.ModuleStatus.Started);
+                    this.UpdateFinalStatus(ModuleStatus.Started);
 
                     return result;
                 }
 
-                this.Status = HAUtility.DataDefinition.ModuleStatus.Starting;
+                this.Status = ModuleStatus.Starting;
 
                 this.clientAddress = clientAddress;
                 this.redisAddress = redisAddress;
@@ -179,18 +179,18 @@ namespace HAClientService.Handler
                 this.log.Debug(String.Format("[m_HACtrlHanlder] Start : Create Object RedisPublisher - {0}, redisPort - {1}", redisAddress, redisPort));
                 if (base.Connect(redisAddress, redisPort))
                 {
-                    this.UpdateFinalStatus(HAUtility.DataDefinition.ModuleStatus.Started);
+                    this.UpdateFinalStatus(ModuleStatus.Started);
 
                     result = true;
                 }
                 else
                 {
-                    this.UpdateFinalStatus(HAUtility.DataDefinition.ModuleStatus.Error);
+                    this.UpdateFinalStatus(ModuleStatus.Error);
                 }
             }
             catch (Exception ex)
             {
-                this.Status = HAUtility.DataDefinition.ModuleStatus.Error;
+                this.Status = ModuleStatus.Error;
                 this.log.Error(String.Format("[m_HACtrlHanlder] Start : Occur Exception {0}", ex.Message));
             }
             return result;
@@ -200,15 +200,15 @@ namespace HAClientService.Handler
         {
             try
             {
-                if (this.Status == HAUtility.DataDefinition.ModuleStatus.Stopping || this.Status == HAUtility.DataDefinition.ModuleStatus.Stopped)
+                if (this.Status == ModuleStatus.Stopping || this.Status == ModuleStatus.Stopped)
                 {
                     this.log.Debug(String.Format("[m_HACtrlHanlder] Stop : m_HACtrlHanlder is already on Stop"));
                     return;
                 }
-                this.Status = HAUtility.DataDefinition.ModuleStatus.Stopping;
+                this.Status = ModuleStatus.Stopping;
 
                 base.Disconnect();
-                this.UpdateFinalStatus(HAUtility.DataDefinition.ModuleStatus.Stopped);
+                this.UpdateFinalStatus(ModuleStatus.Stopped);
 
                 IsServerAliveStatus = false;
                 if (CheckServerTimer != null)
@@ -219,12 +219,12 @@ namespace HAClientService.Handler
             }
             catch (Exception ex)
             {
-                this.Status = HAUtility.DataDefinition.ModuleStatus.Error;
+                this.Status = ModuleStatus.Error;
                 this.log.Error(String.Format("[m_HACtrlHanlder] Stop : Exception - {0}", ex.Message));
             }
         }
 
-        public bool Respond(HAUtility.DataDefinition.REDIS_MESSAGE received_redis_message, HAUtility.DataDefinition.MESSAGE_RESPONSE messageResponse)
+        public bool Respond(REDIS_MESSAGE received_redis_message, MESSAGE_RESPONSE messageResponse)
         {
             if (received_redis_message == null)
             {
@@ -242,7 +242,7 @@ namespace HAClientService.Handler
             return base.Send(outMemoryStream.ToArray());
         }
 
-        public bool Respond(HAUtility.DataDefinition.REDIS_MESSAGE received_redis_message)
+        public bool Respond(REDIS_MESSAGE received_redis_message)
         {
             if (received_redis_message == null)
             {
@@ -258,7 +258,7 @@ namespace HAClientService.Handler
             return base.Send(outMemoryStream.ToArray());
         }
 
-        public void UpdateFinalStatus(HAUtility.DataDefinition.ModuleStatus status)
+        public void UpdateFinalStatus(ModuleStatus status)
         {
             this.Status = status;
         }

@@ -237,7 +237,7 @@ namespace HAClientService.Handler
         {
             RedisPublisher publisherForTesting = null;
 
-            int testTimeoutOfTimer = (int)HAEnvironment.HA_START_TIMEOUT;
+            int testTimeoutOfTimer = HAEnvironment.HA_START_TIMEOUT;
             bool retryCheck = true;
             try
             {
