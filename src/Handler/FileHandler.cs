@@ -76,8 +76,8 @@ namespace HAClientService.Handler
         /// Redis Server 로부터 FileMonitoring 파일을 읽어 디스크에 저장 (RS Config 관련파일)
         /// </summary>
         /// <param name="targetAddress">SERX / SERY</param>
-        /// <param name="redisAddress">3-2. Redis IP Address</param>
-        /// <param name="redisPort">3-2. Redis Port</param>
+        /// <param name="redisAddress">Redis IP Address</param>
+        /// <param name="redisPort">Redis Port</param>
         /// <returns></returns>
         public bool GetRSConfigFromRedis(string targetAddress, string redisAddress, int redisPort)
         {
@@ -146,8 +146,8 @@ namespace HAClientService.Handler
         /// Redis Server 에 FileMonitoring 파일 등록 (RS Config 관련파일)
         /// </summary>
         /// <param name="targetAddress">SERX / SERY</param>
-        /// <param name="redisAddress">3-2. Redis IP Address</param>
-        /// <param name="redisPort">3-2. Redis Port</param>
+        /// <param name="redisAddress">Redis IP Address</param>
+        /// <param name="redisPort">Redis Port</param>
         /// <returns></returns>
         public bool SetRSConfigToRedis(string targetAddress, string redisAddress, int redisPort)
         {

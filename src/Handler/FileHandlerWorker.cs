@@ -40,8 +40,8 @@ namespace HAClientService.Handler
         /// Redis Server 파일 변경...
         /// </summary>
         /// <param name="targetAddress">SERX / SERY</param>
-        /// <param name="redisAddress">3-2. Redis IP Address</param>
-        /// <param name="redisPort">3-2. Redis Port</param>
+        /// <param name="redisAddress">Redis IP Address</param>
+        /// <param name="redisPort">Redis Port</param>
         /// <returns></returns>
         public bool UpdateFiles(string targetAddress, string redisAddress, int redisPort)
         {
