@@ -1080,7 +1080,7 @@ namespace HAClientService.Controller
             }
         }
 
-        private bool InvaliedIP(string ip)
+        private bool IsValidIP(string ip)
         {
             string[] octets = ip.Split('.');
             if (octets.Length != 4)
@@ -1831,15 +1831,15 @@ namespace HAClientService.Controller
             {
                 Dictionary<string, NetworkConfigurator.NIC_STATUS> nicStatus;
                 NetworkConfigurator.GetNICStatus(configuration.ClientNetworkCard, out nicStatus);
-                foreach (KeyValuePair<string, NetworkConfigurator.NIC_STATUS> nice in nicStatus)
+                foreach (KeyValuePair<string, NetworkConfigurator.NIC_STATUS> nic in nicStatus)
                 {
-                    if (nice.Value != NetworkConfigurator.NIC_STATUS.UP)
+                    if (nic.Value != NetworkConfigurator.NIC_STATUS.UP)
                     {
-                        if (nice.Value == NetworkConfigurator.NIC_STATUS.DOWN)
+                        if (nic.Value == NetworkConfigurator.NIC_STATUS.DOWN)
                         {
                             netErrCode = ERROR_CODE.SERVER_DISCONNECT_CLIENT_NETWORKCARD_DOWN;
                         }
-                        else if (nice.Value == NetworkConfigurator.NIC_STATUS.INVALID)
+                        else if (nic.Value == NetworkConfigurator.NIC_STATUS.INVALID)
                         {
                             netErrCode = ERROR_CODE.SERVER_DISCONNECT_CLIENT_NETWORKCARD_INVALID;
                         }
@@ -1848,7 +1848,7 @@ namespace HAClientService.Controller
                             netErrCode = ERROR_CODE.SERVER_DISCONNECT_CLIENT_NETWORKCARD_INVALID;
                         }
 
-                        log.Error(string.Format("[ClientServiceController] HANetworkAvailable : Client NIC Status - {0} / {1}", nice.Key, nice.Value));
+                        log.Error(string.Format("[ClientServiceController] HANetworkAvailable : Client NIC Status - {0} / {1}", nic.Key, nic.Value));
                         return netErrCode;
                     }
                 }
@@ -1865,15 +1865,15 @@ namespace HAClientService.Controller
             {
                 Dictionary<string, NetworkConfigurator.NIC_STATUS> nicStatus;
                 NetworkConfigurator.GetNICStatus(configuration.TargetNetworkCard1 , out nicStatus);
-                foreach (KeyValuePair<string, NetworkConfigurator.NIC_STATUS> nice in nicStatus)
+                foreach (KeyValuePair<string, NetworkConfigurator.NIC_STATUS> nic in nicStatus)
                 {
-                    if (nice.Value != NetworkConfigurator.NIC_STATUS.UP)
+                    if (nic.Value != NetworkConfigurator.NIC_STATUS.UP)
                     {
-                        if (nice.Value == NetworkConfigurator.NIC_STATUS.DOWN)
+                        if (nic.Value == NetworkConfigurator.NIC_STATUS.DOWN)
                         {
                             targetNetErr = ERROR_CODE.SERVER_DISCONNECT_CLIENT_NETWORKCARD_DOWN;
                         }
-                        else if (nice.Value == NetworkConfigurator.NIC_STATUS.INVALID)
+                        else if (nic.Value == NetworkConfigurator.NIC_STATUS.INVALID)
                         {
                             targetNetErr = ERROR_CODE.SERVER_DISCONNECT_CLIENT_NETWORKCARD_INVALID;
                         }
@@ -1882,7 +1882,7 @@ namespace HAClientService.Controller
                             targetNetErr = ERROR_CODE.SERVER_DISCONNECT_CLIENT_NETWORKCARD_INVALID;
                         }
 
-                        log.Error(string.Format("[ClientServiceController] TargetNetworkAvailable : Client NIC Status - {0} / {1}", nice.Key, nice.Value));
+                        log.Error(string.Format("[ClientServiceController] TargetNetworkAvailable : Client NIC Status - {0} / {1}", nic.Key, nic.Value));
                         return targetNetErr;
                     }
                 }
@@ -1899,15 +1899,15 @@ namespace HAClientService.Controller
                 {
                     Dictionary<string, NetworkConfigurator.NIC_STATUS> nicStatus;
                     NetworkConfigurator.GetNICStatus(configuration.ClientNetworkCard, out nicStatus);
-                    foreach (KeyValuePair<string, NetworkConfigurator.NIC_STATUS> nice in nicStatus)
+                    foreach (KeyValuePair<string, NetworkConfigurator.NIC_STATUS> nic in nicStatus)
                     {
-                        if (nice.Value != NetworkConfigurator.NIC_STATUS.UP)
+                        if (nic.Value != NetworkConfigurator.NIC_STATUS.UP)
                         {
-                            if (nice.Value == NetworkConfigurator.NIC_STATUS.DOWN)
+                            if (nic.Value == NetworkConfigurator.NIC_STATUS.DOWN)
                             {
                                 allNetErr = ERROR_CODE.SERVER_DISCONNECT_CLIENT_NETWORKCARD_DOWN;
                             }
-                            else if (nice.Value == NetworkConfigurator.NIC_STATUS.INVALID)
+                            else if (nic.Value == NetworkConfigurator.NIC_STATUS.INVALID)
                             {
                                 allNetErr = ERROR_CODE.SERVER_DISCONNECT_CLIENT_NETWORKCARD_INVALID;
                             }
@@ -1916,7 +1916,7 @@ namespace HAClientService.Controller
                                 allNetErr = ERROR_CODE.SERVER_DISCONNECT_CLIENT_NETWORKCARD_INVALID;
                             }
 
-                            log.Error(string.Format("[ClientServiceController] AllNetworkAvailable : Client NIC Status - {0} / {1}", nice.Key, nice.Value));
+                            log.Error(string.Format("[ClientServiceController] AllNetworkAvailable : Client NIC Status - {0} / {1}", nic.Key, nic.Value));
                             return allNetErr;
                         }
                     }
@@ -1934,15 +1934,15 @@ namespace HAClientService.Controller
                 {
                     Dictionary<string, NetworkConfigurator.NIC_STATUS> nicStatus;
                     NetworkConfigurator.GetNICStatus(configuration.TargetNetworkCard1, out nicStatus);
-                    foreach (KeyValuePair<string, NetworkConfigurator.NIC_STATUS> nice in nicStatus)
+                    foreach (KeyValuePair<string, NetworkConfigurator.NIC_STATUS> nic in nicStatus)
                     {
-                        if (nice.Value != NetworkConfigurator.NIC_STATUS.UP)
+                        if (nic.Value != NetworkConfigurator.NIC_STATUS.UP)
                         {
-                            if (nice.Value == NetworkConfigurator.NIC_STATUS.DOWN)
+                            if (nic.Value == NetworkConfigurator.NIC_STATUS.DOWN)
                             {
                                 allNetErr = ERROR_CODE.SERVER_DISCONNECT_CLIENT_NETWORKCARD_DOWN;
                             }
-                            else if (nice.Value == NetworkConfigurator.NIC_STATUS.INVALID)
+                            else if (nic.Value == NetworkConfigurator.NIC_STATUS.INVALID)
                             {
                                 allNetErr = ERROR_CODE.SERVER_DISCONNECT_CLIENT_NETWORKCARD_INVALID;
                             }
@@ -1951,7 +1951,7 @@ namespace HAClientService.Controller
                                 allNetErr = ERROR_CODE.SERVER_DISCONNECT_CLIENT_NETWORKCARD_INVALID;
                             }
 
-                            log.Error(string.Format("[ClientServiceController] AllNetworkAvailable : Target NIC Status - {0} / {1}", nice.Key, nice.Value));
+                            log.Error(string.Format("[ClientServiceController] AllNetworkAvailable : Target NIC Status - {0} / {1}", nic.Key, nic.Value));
                             return allNetErr;
                         }
                     }
@@ -1966,7 +1966,7 @@ namespace HAClientService.Controller
         }
         #endregion
 
-        #region IPipeListener 멤버
+        #region IFileListener 멤버
         public void OnTargetServiceConfigurationChanged(FileHandlerWorker worker)
         {
             HAClientState curClientState = clientStatus.State;

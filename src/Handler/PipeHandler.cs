@@ -291,11 +291,11 @@ namespace HAClientService.Handler
                         try
                         {
                             memoryStream = new MemoryStream(message);
-                            PIPE_CLIENT_MESSAGE messageToPipeClientMessage = (PIPE_CLIENT_MESSAGE)formatter.Deserialize(memoryStream);
+                            PIPE_CLIENT_MESSAGE pipeClientMessage = (PIPE_CLIENT_MESSAGE)formatter.Deserialize(memoryStream);
 
-                            log.Debug(string.Format("[PipeHandler] threadProcMessageHandler : Message type - {0}", Convert.ToString(messageToPipeClientMessage.Type)));
+                            log.Debug(string.Format("[PipeHandler] threadProcMessageHandler : Message type - {0}", Convert.ToString(pipeClientMessage.Type)));
 
-                            switch (messageToPipeClientMessage.Type)
+                            switch (pipeClientMessage.Type)
                             {
                                 case PIPE_CLIENT_MESSAGE_TYPE.UI_REQUEST_REGISTRATION:
                                     {

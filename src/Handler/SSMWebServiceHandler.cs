@@ -21,7 +21,7 @@ namespace HAClientService.Handler
 
         private WebServiceClientRequest webService;
 
-        private ErrorCallback OnErrorStats;
+        private ErrorCallback OnErrorStatus;
 
         private int HA_Port;
         private int SSM_Port;
@@ -39,7 +39,7 @@ namespace HAClientService.Handler
 
             SSM_IP = SSMIP;
             SSM_Port = SSMPort;
-            OnErrorStats = errorCallback;
+            OnErrorStatus = errorCallback;
             Disposed = false;
             config = ServerConfigurationHandler.GetInstance();
             webService = new WebServiceClientRequest(HAIP, HAPort,SSMIP, SSMPort);
